@@ -17,6 +17,8 @@ namespace Read_Atmos
 
         public int BytesToRead => port!.BytesToRead;
 
+        public event EventHandler? evtWaiting;
+
         public ConnectionPort(string portName)
         {
             PortName = portName;

@@ -11,12 +11,12 @@ namespace Read_Atmos
 	/// Command layer over a ConnectionPort. It forwards the port's evtWaiting so the form only
 	/// subscribes here.
 	/// </summary>
-	public class AtmosProtocol
+	internal class PipetteProtocol
         {
             public event EventHandler evtWaiting;
 
             ConnectionPort port;
-            public AtmosProtocol(ConnectionPort port) {
+            public PipetteProtocol(ConnectionPort port) {
                 this.port = port;
                 port.evtWaiting += (sender, e) => evtWaiting?.Invoke(sender, e);
             }
