@@ -10,7 +10,7 @@ test)
     xvfb-run -a dotnet test ;;
 start)
     dotnet build src
-    stubs/atmos-device &
+    stubs/atmos-device --memory stubs/sample-memory.txt &
     device=$!
     trap 'kill $device' EXIT
     if [ -n "${DISPLAY:-}" ]; then
