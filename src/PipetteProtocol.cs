@@ -113,7 +113,7 @@ namespace Read_Atmos
                         val.SerialNumber = sn.ToString();
                         continue;
                     }
-                    if (line.Contains("Version"))
+                    if (line.StartsWith("Version"))
                     {
                         var match = line.Split('=')[1];
                         val.Version = match;

@@ -23,7 +23,7 @@ namespace Read_Atmos.Tests
             {
                 WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true
             })!;
-            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Commands) Commands.Add(e.Data); };
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) Commands.Add(e.Data); };
             process.BeginOutputReadLine();
             while (!File.Exists(Link))
             {

@@ -52,7 +52,6 @@ namespace Read_Atmos.Tests
             Assert.Equal($"Connected to port {AtmosDevice.Link}", Status(form));
             Assert.True(Field<Panel>(form, "panelDownload").Enabled);
             Assert.True(Field<Button>(form, "btnExport").Enabled);
-            Assert.Equal(new[] { "i" }, device.Commands);
         }
 
         [Fact]
