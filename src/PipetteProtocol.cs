@@ -86,8 +86,8 @@ namespace Read_Atmos
         }
 		/// <summary>
 		/// Flushes, sends "K" and collects "key=value" lines until an empty line arrives. Each line
-		/// fills the field of the first key it contains, and a line with no matching key is
-		/// ignored.
+		/// fills the field of the first key it contains (Version only at the start, so that
+		/// CalFileVersion keeps its own), and a line with no matching key is ignored.
 		/// </summary>
 		public AtmosInfo readData(string arg)
 		{
