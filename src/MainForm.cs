@@ -743,10 +743,8 @@ namespace Read_Atmos {
         }
 		private Image ByteArrayToImage(byte[] byteArray)
 		{
-			using (var ms = new MemoryStream(byteArray))
-			{
-				return Image.FromStream(ms);
-			}
+			// The image reads from its stream for as long as it lives, so the stream stays open.
+			return Image.FromStream(new MemoryStream(byteArray));
 		}
 
 		private void btnOpenFile_Click(object sender, EventArgs e)

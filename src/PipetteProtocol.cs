@@ -74,7 +74,7 @@ namespace Read_Atmos
         {
             // Wait for the echo of the command
             string? line = port.ReadLine().Trim();
-            var ch = new CancellationTokenSource(500);
+            using var ch = new CancellationTokenSource(500);
                 do{
                 if(line == command.Trim())
                         return true;  // Return true if the echo is received
@@ -107,10 +107,7 @@ namespace Read_Atmos
                     {
                         // A matching line without '=' throws here.
                         var match = line.Split('=')[1];
-                        // A value that is not an integer leaves 0, so the serial number shows as
-                        // "0".
-                        int.TryParse(match, out int sn);
-                        val.SerialNumber = sn.ToString();
+                        val.SerialNumber = match;
                         continue;
                     }
                     if (line.StartsWith("Version"))

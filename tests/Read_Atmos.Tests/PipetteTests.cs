@@ -33,13 +33,13 @@ namespace Read_Atmos.Tests
             var info = new PipetteProtocol(port).readData("");
             port.Close();
 
-            Assert.Equal(("815", "4.2 C", channels, "EP-1200", "3", "2", "Electronic pipette"),
+            Assert.Equal(("0815", "4.2 C", channels, "EP-1200", "3", "2", "Electronic pipette"),
                 (info.SerialNumber, info.Version, info.Channels, info.Pn, info.Hw, info.Protocol, info.Description));
             Assert.Equal(("7", "1-12-2027", "E-55", 4, "1-6-2027", "WR9", "77", multi),
                 (info.CalFileVersion, info.CalExpireDate, info.EpnCode, info.CompareFile, info.NextService,
                     info.Wirewriter, info.WWCode, info.MultiChannel));
             var text = PipetteProtocol.MakeInfoString(info);
-            Assert.Contains("SerNr: 815\nVersion: 4.2 C\n", text);
+            Assert.Contains("SerNr: 0815\nVersion: 4.2 C\n", text);
             Assert.Contains("\nCalFileVersion: 7\n", text);
             Assert.Equal(multi, text.Contains(" MULTI-CHANNEL"));
         }
