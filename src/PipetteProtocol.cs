@@ -21,7 +21,7 @@ namespace Read_Atmos
                 port.evtWaiting += (sender, e) => evtWaiting?.Invoke(sender, e);
             }
 
-            public struct AtmosInfo
+            public struct PipetteInfo
             {
                 public string SerialNumber;
                 public string Version;
@@ -89,9 +89,9 @@ namespace Read_Atmos
 		/// fills the field of the first key it contains (Version only at the start, so that
 		/// CalFileVersion keeps its own), and a line with no matching key is ignored.
 		/// </summary>
-		public AtmosInfo readData(string arg)
+		public PipetteInfo readData(string arg)
 		{
-			AtmosInfo val = default(AtmosInfo);
+			PipetteInfo val = default(PipetteInfo);
             string line;
             int num;
 
@@ -212,7 +212,7 @@ namespace Read_Atmos
 		/// Builds one "Label: value" per line. It ends with " MULTI-CHANNEL" for multi-channel
 		/// devices, then a final newline.
 		/// </summary>
-		public static string MakeInfoString(AtmosInfo info)
+		public static string MakeInfoString(PipetteInfo info)
         {
             string str1 = $"SerNr: {info.SerialNumber}";
             string str2 = $"\nVersion: {info.Version}";
