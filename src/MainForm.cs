@@ -123,14 +123,14 @@ namespace Read_Atmos {
 	        atmosProtocol.evtWaiting += ConnectionPort_evtWaiting;
 	        btnMainButton.Image = ByteArrayToImage(Resources.green_circle_16x16);
 	        DisplayAtmosInfo(atmosProtocol);
-	        ChangeUiStateToConnnected();
+	        ChangeUiStateToConnected();
 	        DisplaySuccess($"Connected to port {portName}");
 	        btnMainButton.Enabled = false;
 	        btnExport.Enabled = true;
 	        panelDownload.Enabled = true;
 		}
 
-        private void ChangeUiStateToConnnected()
+        private void ChangeUiStateToConnected()
         {
         }
 
@@ -169,7 +169,7 @@ namespace Read_Atmos {
 			errorItem.Text = msg;
 		}
 
-		private Option<string> GetExecelFileName()
+		private Option<string> GetExcelFileName()
 		{
 			SaveFileDialog saveFileDialog = new SaveFileDialog
 			{
@@ -189,7 +189,7 @@ namespace Read_Atmos {
 		private void ExcelExport()
 		{
 			string filePath;
-			Option<string> result = GetExecelFileName();
+			Option<string> result = GetExcelFileName();
 			filePath = result.Match(
 				path => path,      // If content exists, return the content
 				() => string.Empty   // If it's None, return an empty string or a default value
