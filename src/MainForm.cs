@@ -294,7 +294,7 @@ namespace Read_Atmos {
 		}
 	
 		/// <summary>
-		/// Handles one line of the download. Header lines only update state through ProcessStep1.
+		/// Handles one line of the download. Header lines only update state through ProcessHeaderLine.
 		/// The first data line after a PipetteID line picks or creates its sheet and writes a date
 		/// row plus a label row. Every data line then adds one row below the sheet's last used row.
 		/// </summary>
@@ -304,7 +304,7 @@ namespace Read_Atmos {
 			line = line.Replace("\n", "");
 			line = line.Replace("\r", "");
 			string[] tsub = line.Split('\t');		 // Tab-separated values
-			if (!ProcessStep1(line, ws))
+			if (!ProcessHeaderLine(line, ws))
 			{
 				return;
 			}
@@ -516,7 +516,7 @@ namespace Read_Atmos {
 		/// Returns true only for data lines. Matching is by substring, so any line containing one
 		/// of these words is consumed as a header and never written as data.
 		/// </summary>
-		bool ProcessStep1(string line, ExcelWorksheet ws)
+		bool ProcessHeaderLine(string line, ExcelWorksheet ws)
 		{
 			int size = 0;
 			if (line.Length <= 2 || line.Contains("Last"))
