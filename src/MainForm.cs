@@ -462,9 +462,9 @@ namespace Read_Atmos {
 			ws.Cells[row, 45].Formula = "=E" + theRow + "*(M" + theRow + "-(H" + theRow + "+(I" +
 			theRow + "-J" + theRow + ")))/(K" + theRow + "-M" + theRow + ")";
 			ws.Cells[row, 46].Formula = "=AS" + theRow + "*(K" + theRow + "-H" + theRow + ")/H" + theRow;
-			int volm = (int)double.Parse(tsub[2], CultureInfo.InvariantCulture);
-			int pipetto = (int)double.Parse(tsub[1], CultureInfo.InvariantCulture);
-			ws.Cells[row, 47].Value = liquid_height(volm, pipetto);
+			int nominalVolume = (int)double.Parse(tsub[2], CultureInfo.InvariantCulture);
+			int pipetteSize = (int)double.Parse(tsub[1], CultureInfo.InvariantCulture);
+			ws.Cells[row, 47].Value = liquid_height(nominalVolume, pipetteSize);
 			ws.Cells[row, 48].Formula = "=AT" + theRow + "-(AS" + theRow + "-G" + theRow + ")*AU" +
 			theRow + "*9.81/(H" + theRow + "*100)";
 		}
@@ -601,13 +601,13 @@ namespace Read_Atmos {
 		/// </summary>
 		double liquid_height(int Volume, int Pipette)
 		{
-			int z8 = 50;
+			int nominalHeight = 50;
 			switch (Pipette)
 			{
 				case 1000:
 					if (Volume == Pipette)
 					{
-						return z8; //mm
+						return nominalHeight; //mm
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -620,10 +620,10 @@ namespace Read_Atmos {
 
 					break;
 				case 300:
-					z8 = 42; //mm
+					nominalHeight = 42; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -636,10 +636,10 @@ namespace Read_Atmos {
 
 					break;
 				case 200:
-					z8 = 40; //mm
+					nominalHeight = 40; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -652,10 +652,10 @@ namespace Read_Atmos {
 
 					break;
 				case 100:
-					z8 = 29; //mm
+					nominalHeight = 29; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -668,10 +668,10 @@ namespace Read_Atmos {
 
 					break;
 				case 20:
-					z8 = 22; //mm
+					nominalHeight = 22; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -684,10 +684,10 @@ namespace Read_Atmos {
 
 					break;
 				case 50:
-					z8 = 22; //mm
+					nominalHeight = 22; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -700,10 +700,10 @@ namespace Read_Atmos {
 
 					break;
 				case 10:
-					z8 = 22; //mm
+					nominalHeight = 22; //mm
 					if (Volume == Pipette)
 					{
-						return z8;
+						return nominalHeight;
 					}
 					if (Volume == Pipette / 2)
 					{
@@ -721,7 +721,7 @@ namespace Read_Atmos {
 
 			// Other volumes use integer division before the square root. Any volume below the
 			// pipette size therefore gives 0, and 2000 on a 1000 pipette gives 50 * 1 = 50.
-			return z8 * (int)Math.Sqrt(Volume / Pipette);
+			return nominalHeight * (int)Math.Sqrt(Volume / Pipette);
 		}
 
 		private void MainForm_Load(object sender, EventArgs e)
