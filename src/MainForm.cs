@@ -345,7 +345,7 @@ namespace Read_Atmos {
 				}
 				else
 				{
-					StoreAllValues(ws, cfg, out int j, out string[] tsubsmall);
+					StoreAllValues(ws, cfg, out _, out _);
 				}
 				// Cleared so the following data lines of the same block append rows instead of
 				// writing another header.
@@ -451,7 +451,7 @@ namespace Read_Atmos {
 				}
 				else
 				{
-					ws.Cells[row, j + 1].Value = (string.Empty + tsub[j]);
+					ws.Cells[row, j + 1].Value = tsub[j];
 				}
 			}
 

@@ -93,7 +93,6 @@ namespace Read_Atmos
 		{
 			PipetteInfo val = default(PipetteInfo);
             string line;
-            int num;
 
             port.flush();
             port.Write("K");
@@ -214,23 +213,21 @@ namespace Read_Atmos
 		/// </summary>
 		public static string MakeInfoString(PipetteInfo info)
         {
-            string str1 = $"SerNr: {info.SerialNumber}";
-            string str2 = $"\nVersion: {info.Version}";
-            string str3 =  $"\nChannels: {info.Channels}";
-            string str4 = $"\nP/N: {info.Pn}";
-            string str5 = $"\nHW: {info.Hw}";
-            string str6 = $"\nProtocol: {info.Protocol}";
-            string str7 = $"\nDescription: {info.Description}";
-            string str8 = $"\nCalFileVersion: {info.CalFileVersion}";
-            string str9 = $"\nCalExpireDate: {info.CalExpireDate}";
-            string str10 = $"\nEpnCode: {info.EpnCode}";
-            string str11 = $"\nCompareFile: {info.CompareFile}";
-            string str12 = $"\nNextService: {info.NextService}";
-            string str13 =  $"\nWirewriter: {info.Wirewriter}";
-            string str14 =  $"\nWW-Code: {info.WWCode}";
-            string str15 = info.MultiChannel ? "\n MULTI-CHANNEL" : "\n";
-            return (str1 + str2 + str3 + str4 + str5 + str6 + str7 + str8 + str9 + str10
-                                    + str11 + str12 + str13 + str14 + str15 + "\n");
+            return $"SerNr: {info.SerialNumber}"
+                + $"\nVersion: {info.Version}"
+                + $"\nChannels: {info.Channels}"
+                + $"\nP/N: {info.Pn}"
+                + $"\nHW: {info.Hw}"
+                + $"\nProtocol: {info.Protocol}"
+                + $"\nDescription: {info.Description}"
+                + $"\nCalFileVersion: {info.CalFileVersion}"
+                + $"\nCalExpireDate: {info.CalExpireDate}"
+                + $"\nEpnCode: {info.EpnCode}"
+                + $"\nCompareFile: {info.CompareFile}"
+                + $"\nNextService: {info.NextService}"
+                + $"\nWirewriter: {info.Wirewriter}"
+                + $"\nWW-Code: {info.WWCode}"
+                + (info.MultiChannel ? "\n MULTI-CHANNEL" : "\n") + "\n";
         }
     }
 }
